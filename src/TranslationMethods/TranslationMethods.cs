@@ -453,7 +453,7 @@ END
     {
         if (FunctionMapper.SqlType == SqlType.SQLite)
             return new Fun(
-                $"SUBSTR({FunOrWrap(input)},{FunOrWrap(startIndex)},{FunOrWrap(length)}-1-{FunOrWrap(startIndex)}) || {FunOrWrap(newText)} ||SUBSTR({FunOrWrap(input)},{FunOrWrap(length)}+1,LENGTH({FunOrWrap(input)}))",
+                $"SUBSTR({FunOrWrap(input)},1,{FunOrWrap(startIndex)}-1) || {FunOrWrap(newText)} ||SUBSTR({FunOrWrap(input)},{FunOrWrap(startIndex)}+{FunOrWrap(length)},LENGTH({FunOrWrap(input)}))",
                 this);
         return new Fun(
             FunctionMapper.Replace(FunOrWrap(input, true), FunOrWrap(startIndex), FunOrWrap(length),
