@@ -73,7 +73,7 @@ public class FunctionMapper
     };
 
     /// <summary>
-    /// The days from end back to start on SQL Server; MySQL's DATEDIFF takes them the other way round.
+    /// End minus start in days on SQL Server; MySQL's DATEDIFF gives start minus end.
     /// </summary>
     public string Days(string start, string end) =>
         SqlType == SqlType.MySql ? $"DATEDIFF({start},{end})" : $"DATEDIFF(day,{start},{end})";
