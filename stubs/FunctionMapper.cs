@@ -128,16 +128,17 @@ public class FunctionMapper
     public string Round(string input, string digits) => $"ROUND({input},{digits})";
 
     /// <summary>
-    /// Away from zero to the given digits, so 1.21 to 1 digit is 1.3 and -1.21 is -1.3.
+    /// Away from zero to the given digits, so 1.21 to 1 digit is 1.3 and -1.21 is -1.3. The shifted value
+    /// is rounded to 9 places first, so binary noise such as 0.29 * 100 = 28.999999999999996 is not cut.
     /// </summary>
     public string RoundUp(string input, string digits) =>
-        $"SIGN({input})*CEILING(ABS({input})*POWER(10,{digits}))/POWER(10,{digits})";
+        $"SIGN({input})*CEILING(ROUND(ABS({input})*POWER(10,{digits}),9))/POWER(10,{digits})";
 
     /// <summary>
     /// Toward zero to the given digits, so 1.29 to 1 digit is 1.2 and -1.29 is -1.2.
     /// </summary>
     public string RoundDown(string input, string digits) =>
-        $"SIGN({input})*FLOOR(ABS({input})*POWER(10,{digits}))/POWER(10,{digits})";
+        $"SIGN({input})*FLOOR(ROUND(ABS({input})*POWER(10,{digits}),9))/POWER(10,{digits})";
 
     #endregion
 

@@ -115,9 +115,11 @@ public class FormulaTests
         [
             f.ABS(-3), f.ABS(c("y") - 10), f.ROUND(3.14159, 2), f.ROUND(f.BRACKET(c("y") / 3), 2),
             f.ROUNDUP(1.21, 1), f.ROUNDUP(c("y") / 3, 1), f.ROUNDDOWN(1.29, 1), f.ROUNDDOWN(c("y") / 3, 2),
-            f.RAND(), f.RANDBETWEEN(3, c("x"))
+            f.RAND(), f.RANDBETWEEN(3, c("x")), f.ROUNDUP(2, 0), f.ROUNDUP(1.1, 1), f.ROUNDUP(-1.21, 1),
+            f.ROUNDDOWN(-1.29, 1), f.ROUNDDOWN(0.29, 2)
         ]);
         Expect(row, 3, 7.5, 3.14, 0.83, 1.3, 0.9, 1.2, 0.83);
+        Expect(row[10..], 2, 1.1, -1.3, -1.2, 0.29);
         Assert.InRange(Convert.ToDouble(row[8]), 0, 0.999999999);
         var between = Convert.ToDouble(row[9]);
         Assert.True(between is >= 3 and <= 7 && between == Math.Floor(between), $"RANDBETWEEN gave {between}");

@@ -283,21 +283,21 @@ END
 
     public Fun ROUNDUP(object value, object digits)
     {
-        // PostgreSQL rounds up by adding half a unit of the last digit and then rounding, so 1.21
-        // to 1 digit becomes ROUND(1.26, 1) = 1.3.
+        // PostgreSQL rounds up by taking the ceiling of the shifted absolute value, away from zero, so 1.21
+        // to 1 digit becomes 1.3 and -1.21 becomes -1.3.
         if (FunctionMapper.SqlType == SqlType.PostgreSql)
             return new Fun(
-                $"ROUND(({FunOrWrap(value)} + 0.5 * POWER(10, -{FunOrWrap(digits)}))::NUMERIC, {FunOrWrap(digits)}::INTEGER)",
+                $"ROUND(SIGN(({FunOrWrap(value)})::NUMERIC) * CEIL(ABS(({FunOrWrap(value)})::NUMERIC) * POWER(10::NUMERIC, {FunOrWrap(digits)}::INTEGER)) / POWER(10::NUMERIC, {FunOrWrap(digits)}::INTEGER), {FunOrWrap(digits)}::INTEGER)",
                 this);
         return new Fun(FunctionMapper.Bracket(FunctionMapper.RoundUp(FunOrWrap(value), FunOrWrap(digits))), this);
     }
 
     public Fun ROUNDDOWN(object value, object digits)
     {
-        // Subtracts half a unit before rounding, so 1.29 to 1 digit becomes ROUND(1.24, 1) = 1.2.
+        // Truncates toward zero, so 1.29 to 1 digit becomes 1.2 and -1.29 becomes -1.2.
         if (FunctionMapper.SqlType == SqlType.PostgreSql)
             return new Fun(
-                $"ROUND(({FunOrWrap(value)} - 0.5 * POWER(10, -{FunOrWrap(digits)}))::NUMERIC, {FunOrWrap(digits)}::INTEGER)",
+                $"TRUNC(({FunOrWrap(value)})::NUMERIC, {FunOrWrap(digits)}::INTEGER)",
                 this);
         return new Fun(FunctionMapper.Bracket(FunctionMapper.RoundDown(FunOrWrap(value), FunOrWrap(digits))),
             this);
