@@ -44,7 +44,7 @@ public class TranslationMethods
     /// Yields the difference left minus right in the given unit; Oracle, Db2 and unlisted units get
     /// an empty string.
     /// </summary>
-    private string DATEIFCore(string left, string right, string unit)
+    private string DATEDIFCore(string left, string right, string unit)
     {
         switch (FunctionMapper.SqlType)
         {
@@ -96,12 +96,12 @@ public class TranslationMethods
         // Units are compared through their character codes so that 'M' for months and 'm' for
         // minutes stay apart even under case-insensitive collation.
         return new Fun($@"
-CASE WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'Y'")} THEN {DATEIFCore(left, right, "YEAR")}
-WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'M'")} THEN {DATEIFCore(left, right, "MONTH")}
-WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'D'")} THEN {DATEIFCore(left, right, "DAY")}
-WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'h'")} THEN {DATEIFCore(left, right, "HOUR")}
-WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'m'")} THEN {DATEIFCore(left, right, "MINUTE")}
-WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'s'")} THEN {DATEIFCore(left, right, "SECOND")}
+CASE WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'Y'")} THEN {DATEDIFCore(left, right, "YEAR")}
+WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'M'")} THEN {DATEDIFCore(left, right, "MONTH")}
+WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'D'")} THEN {DATEDIFCore(left, right, "DAY")}
+WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'h'")} THEN {DATEDIFCore(left, right, "HOUR")}
+WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'m'")} THEN {DATEDIFCore(left, right, "MINUTE")}
+WHEN {FunctionMapper.Ascii(unitText)}={FunctionMapper.Ascii("'s'")} THEN {DATEDIFCore(left, right, "SECOND")}
 END
 ",
             this);
