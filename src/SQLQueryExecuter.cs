@@ -45,11 +45,11 @@ public abstract class SQLQueryExecuter<TQuery> : AdoNetQueryExecuter<TQuery>, ID
     {
         if (context.HasConverter)
         {
-            var dataConveter = context.GetDataConverter<ReaderWithTranslateResult, IQueryResult>();
-            if (dataConveter != null)
-                using (dataConveter as IDisposable)
+            var dataConverter = context.GetDataConverter<ReaderWithTranslateResult, IQueryResult>();
+            if (dataConverter != null)
+                using (dataConverter as IDisposable)
                 {
-                    return await dataConveter.ConvertAsync(new ReaderWithTranslateResult(reader, queryInfo));
+                    return await dataConverter.ConvertAsync(new ReaderWithTranslateResult(reader, queryInfo));
                 }
         }
 
